@@ -62,6 +62,18 @@ internal static class App {
   }
   public static void On(MethodInvoker a) { Program.overlay.Invoke(a); }
   /// <summary>
+  /// Waits up to two seconds for the loop to see f come true.
+  /// </summary>
+  public static bool Until(Func<bool> f) {
+    for (int i = 0; i < 80; i++) {
+      bool ok = false;
+      On(delegate { ok = f(); });
+      if (ok) return true;
+      Thread.Sleep(25);
+    }
+    return false;
+  }
+  /// <summary>
   /// Calls one of Program's methods by name, private ones included, on the calling thread.
   /// </summary>
   public static object Call(string name, params object[] a) {
