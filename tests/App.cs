@@ -17,7 +17,10 @@ internal static class App {
   public static string Dir = AppDomain.CurrentDomain.BaseDirectory;
   static Thread loop;
   static Queue<string[]> runs = new Queue<string[]>();
-  static AutoResetEvent ended = new AutoResetEvent(false);
+  /// <summary>
+  /// True from Start until Main returns.
+  /// </summary>
+  public static volatile bool running;
 
   /// <summary>
   /// Writes config.ini, clears what an earlier run left in Program's static fields, starts Main
@@ -30,6 +33,7 @@ internal static class App {
     Program.cfg = new Dictionary<string, string>(); Program.anim = null;
     Program.cached = IntPtr.Zero; Program.learnedCls = null; Program.wasVisible = false; Program.hasRect = false;
     Program.menuOpen = false; Program.previewOnly = false; Program.weaselRoot = null; Program.weaselServer = null;
+    running = true;
     lock (runs) { runs.Enqueue(args); Monitor.Pulse(runs); }
     if (loop == null) {
       loop = new Thread(Loop); loop.IsBackground = true;
@@ -44,7 +48,7 @@ internal static class App {
       string[] args;
       lock (runs) { while (runs.Count == 0) Monitor.Wait(runs); args = runs.Dequeue(); }
       try { Call("Main", new object[] { args }); } catch (Exception e) { Console.Error.WriteLine(e); }
-      ended.Set();
+      running = false;
     }
   }
   /// <summary>
@@ -52,13 +56,10 @@ internal static class App {
   /// timers, tray icon and overlay go too, since the next run shares this thread.
   /// </summary>
   public static void Stop() {
-    try {
-      On(delegate {
-        Program.track.Stop(); Program.anim.Stop(); Program.tray.Dispose(); Program.overlay.Dispose();
-        Application.ExitThread();
-      });
-    } catch (ObjectDisposedException) {}
-    Assert.True(ended.WaitOne(5000));
+    if (running) On(delegate { Program.overlay.Dispose(); Application.ExitThread(); });
+    for (int i = 0; i < 200 && running; i++) Thread.Sleep(25);
+    Assert.False(running);
+    Program.track.Stop(); Program.anim.Stop(); Program.tray.Dispose();
   }
   public static void On(MethodInvoker a) { Program.overlay.Invoke(a); }
   /// <summary>
@@ -81,6 +82,12 @@ internal static class App {
     for (int i = 0; i < a.Length; i++) types[i] = a[i] == null ? typeof(object) : a[i].GetType();
     MethodInfo m = typeof(Program).GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, types, null);
     try { return m.Invoke(null, a); } catch (TargetInvocationException e) { throw e.InnerException; }
+  }
+  /// <summary>
+  /// Calls an instance method by name, as the toolkit does when the user acts.
+  /// </summary>
+  public static void Raise(object target, string name, object arg) {
+    target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, new object[] { arg });
   }
   public static string Log() {
     string p = Path.Combine(Dir, "debug.log");

@@ -43,6 +43,11 @@ public class StartTests {
     App.Start("", "scale");
     try { Assert.True(Program.track.Enabled); } finally { App.Stop(); }
   }
+  [Fact]
+  public void MenuModeOpensTheTrayMenuByItself() {
+    App.Start("", "menu");
+    try { Assert.True(App.Until(delegate { return Program.tray.ContextMenuStrip.Visible; })); } finally { App.Stop(); }
+  }
 }
 
 } // namespace
