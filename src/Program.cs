@@ -509,12 +509,13 @@ internal static class Program {
       // Only item-click closes are cancelled, and only when the item did not ask to close.
       if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked && !closeAfterClick) e.Cancel = true;
     };
-    // Mono hides the menu on an item's mouse-up even when Closing was cancelled, and raises no
-    // Closed: show it again where it was, as Windows keeps it.
-    bool keepOpen = false;
-    cm.Closing += delegate(object s, ToolStripDropDownClosingEventArgs e) { keepOpen = e.Cancel; };
-    cm.VisibleChanged += delegate(object s, EventArgs e) {
-      if (!cm.Visible && keepOpen) { keepOpen = false; BeginInvokeSafe(delegate { cm.Show(cm.Bounds.Location); }); }
+    // Mono raises Closing before the item's Click handler sets closeAfterClick, and hides the menu
+    // on the item's mouse-up even when Closing was cancelled: once the click is handled, close the
+    // menu or show it again where it was, as on Windows.
+    cm.Closing += delegate(object s, ToolStripDropDownClosingEventArgs e) {
+      if (e.Cancel) BeginInvokeSafe(delegate {
+        if (closeAfterClick) cm.Close(ToolStripDropDownCloseReason.ItemClicked); else if (!cm.Visible) cm.Show(cm.Bounds.Location);
+      });
     };
     // Resumes tracking, saves slider changes held in cfg, hides the overlay, and schedules a menu
     // rebuild through the overlay's message loop.

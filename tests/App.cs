@@ -56,7 +56,7 @@ internal static class App {
   /// timers, tray icon and overlay go too, since the next run shares this thread.
   /// </summary>
   public static void Stop() {
-    if (running) On(delegate { Program.overlay.Dispose(); Application.ExitThread(); });
+    if (running) On(delegate { Program.overlay.Dispose(); Application.Exit(); });
     for (int i = 0; i < 200 && running; i++) Thread.Sleep(25);
     Assert.False(running);
     Program.track.Stop(); Program.anim.Stop(); Program.tray.Dispose();

@@ -75,7 +75,7 @@ public class MenuTests {
       });
       Assert.True(App.Until(delegate { return first.Visible; }));
       Assert.True(Program.menuOpen && Program.previewOnly && Program.overlay.Visible);
-      App.On(delegate { Program.closeAfterClick = true; first.Close(ToolStripDropDownCloseReason.ItemClicked); });
+      App.On(delegate { first.Close(ToolStripDropDownCloseReason.ItemClicked); Program.closeAfterClick = true; });
       Assert.True(App.Until(delegate { return !first.Visible && Menu() != first; }));
       Assert.False(Program.menuOpen || Program.previewOnly || Program.overlay.Visible);
     } finally { App.Stop(); }
