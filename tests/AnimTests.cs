@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace RimeMascot.Tests {
@@ -29,8 +28,7 @@ public class AnimTests {
     try {
       // A rotation starts only after an idle pass wraps, and idle comes back only after it wraps.
       string played = @"^\d\d:\d\d:\d\d\.\d\d\d idle.*\n(.*\n)*.* ROTATE jump frames=6\n.* idle";
-      for (int i = 0; i < 200 && !Regex.IsMatch(App.Log(), played); i++) Thread.Sleep(25);
-      Assert.Matches(played, App.Log());
+      Assert.True(App.Wait(delegate { return Regex.IsMatch(App.Log(), played); }), App.Log());
     } finally { App.Stop(); }
   }
   [Fact]

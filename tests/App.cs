@@ -40,7 +40,7 @@ internal static class App {
       loop.SetApartmentState(ApartmentState.STA);
       loop.Start();
     }
-    for (int i = 0; i < 200 && Program.anim == null; i++) Thread.Sleep(25);
+    Wait(delegate { return Program.anim != null; });
     On(delegate {});
   }
   static void Loop() {
@@ -57,23 +57,21 @@ internal static class App {
   /// </summary>
   public static void Stop() {
     if (running) On(delegate { Program.overlay.Dispose(); Application.Exit(); });
-    for (int i = 0; i < 200 && running; i++) Thread.Sleep(25);
-    Assert.False(running);
+    Assert.True(Wait(delegate { return !running; }));
     Program.track.Stop(); Program.anim.Stop(); Program.tray.Dispose();
   }
   public static void On(MethodInvoker a) { Program.overlay.Invoke(a); }
   /// <summary>
-  /// Waits up to two seconds for the loop to see f come true.
+  /// Waits up to five seconds for f to come true.
   /// </summary>
-  public static bool Until(Func<bool> f) {
-    for (int i = 0; i < 80; i++) {
-      bool ok = false;
-      On(delegate { ok = f(); });
-      if (ok) return true;
-      Thread.Sleep(25);
-    }
-    return false;
+  public static bool Wait(Func<bool> f) {
+    for (int i = 0; i < 200 && !f(); i++) Thread.Sleep(25);
+    return f();
   }
+  /// <summary>
+  /// Waits for the loop to see f come true.
+  /// </summary>
+  public static bool Until(Func<bool> f) { return Wait(delegate { bool ok = false; On(delegate { ok = f(); }); return ok; }); }
   /// <summary>
   /// Calls one of Program's methods by name, private ones included, on the calling thread.
   /// </summary>

@@ -97,8 +97,7 @@ public class MenuTests {
     App.Start("");
     try {
       App.On(delegate { Menu().Show(new Point(100, 100)); Item("退出吉祥物").PerformClick(); });
-      for (int i = 0; i < 200 && App.running; i++) System.Threading.Thread.Sleep(25);
-      Assert.False(App.running);
+      Assert.True(App.Wait(delegate { return !App.running; }));
       Assert.False(Program.tray.Visible);
     } finally { App.Stop(); }
   }

@@ -52,16 +52,12 @@ public class WeaselTests : IDisposable {
   /// </summary>
   static string Box(string text) {
     Open();
-    // The click comes from the message loop, as the user's does: a box opened inside an Invoke
-    // leaves Mono's loop unable to quit.
-    App.On(delegate {
-      Timer t = new Timer(); t.Interval = 1;
-      t.Tick += delegate { t.Stop(); Tool(text).PerformClick(); };
-      t.Start();
-    });
+    bool done = false;
+    Program.overlay.BeginInvoke((MethodInvoker)delegate { Tool(text).PerformClick(); done = true; });
     Form box = null;
     Assert.True(App.Until(delegate { foreach (Form f in Application.OpenForms) if (f.GetType().Name == "MessageBoxForm") box = f; return box != null; }));
     App.On(delegate { box.Close(); });
+    Assert.True(App.Wait(delegate { return done; }));   // the box's own loop has ended
     return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
   }
   public void Dispose() { foreach (Process p in Process.GetProcessesByName("WeaselServer")) { p.Kill(); p.WaitForExit(); } }
@@ -78,8 +74,7 @@ public class WeaselTests : IDisposable {
         new string[] { "退出小狼毫服务", "WeaselServer.exe /quit" } };
       foreach (string[] item in items) {
         Click(item[0]);
-        for (int i = 0; i < 80 && !Log().Contains(item[1] + " in " + tools + "\n"); i++) System.Threading.Thread.Sleep(25);
-        Assert.Contains(item[1] + " in " + tools + "\n", Log());
+        Assert.True(App.Wait(delegate { return Log().Contains(item[1] + " in " + tools + "\n"); }), Log());
       }
     } finally { App.Stop(); }
   }
@@ -91,12 +86,12 @@ public class WeaselTests : IDisposable {
     Process first = Process.Start(psi);
     App.Start("");
     try {
-      for (int i = 0; i < 80 && !File.Exists(Path.Combine(tools, "server.pid")); i++) System.Threading.Thread.Sleep(25);
+      Assert.True(App.Wait(delegate { return File.Exists(Path.Combine(tools, "server.pid")); }));
       Click("重启小狼毫服务");
       Assert.True(first.WaitForExit(2000));
       Assert.True(App.Until(delegate { return Server() != null; }));
       Process second = Server();
-      for (int i = 0; i < 80 && !File.Exists(Path.Combine(tools, "server.pid")); i++) System.Threading.Thread.Sleep(25);
+      Assert.True(App.Wait(delegate { return File.Exists(Path.Combine(tools, "server.pid")); }));
       File.Delete(Path.Combine(tools, "server.pid"));   // /quit no longer reaches it
       Stopwatch sw = Stopwatch.StartNew();
       Click("重启小狼毫服务");
