@@ -50,8 +50,9 @@ public class MenuTests {
         Assert.Equal("150%", Program.scalePct.Text);
         Assert.Equal(new Rectangle(800 + 4 - 138, 400 + 2 - 150, 168, 168), Program.overlay.Bounds);
         Assert.Equal("", Config());
+        App.On(delegate { App.Raise(Program.scaleHost.Control, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120)); });
+        Assert.Equal("155%", Program.scalePct.Text);
         App.On(delegate {
-          App.Raise(Program.scaleHost.Control, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
           Program.scaleBar.Value = 298;
           App.Raise(Program.scaleHost.Control, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
         });
