@@ -87,9 +87,17 @@ internal static class App {
   public static void Raise(object target, string name, object arg) {
     target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, new object[] { arg });
   }
-  public static string Log() {
-    string p = Path.Combine(Dir, "debug.log");
-    return File.Exists(p) ? File.ReadAllText(p) : "";
+  /// <summary>
+  /// A file's text, empty until the program or a stand-in has written it.
+  /// </summary>
+  public static string Read(string path) { return File.Exists(path) ? File.ReadAllText(path) : ""; }
+  public static string Log() { return Read(Path.Combine(Dir, "debug.log")); }
+  /// <summary>
+  /// The menu item with this text, as the user finds it.
+  /// </summary>
+  public static ToolStripItem Item(ToolStripItemCollection items, string text) {
+    foreach (ToolStripItem i in items) if (i.Text == text) return i;
+    return null;
   }
 }
 

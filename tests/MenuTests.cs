@@ -11,10 +11,7 @@ namespace RimeMascot.Tests {
 /// </summary>
 public class MenuTests {
   static ContextMenuStrip Menu() { return Program.tray.ContextMenuStrip; }
-  static ToolStripItem Item(string text) {
-    foreach (ToolStripItem i in Menu().Items) if (i.Text == text) return i;
-    return null;
-  }
+  static ToolStripItem Item(string text) { return App.Item(Menu().Items, text); }
   static string Config() { return File.ReadAllText(Path.Combine(App.Dir, "config.ini")); }
 
   [Fact]

@@ -26,11 +26,9 @@ public class WeaselTests : IDisposable {
   /// Opens the Weasel submenu, as the user does, and finds the item in it.
   /// </summary>
   static ToolStripItem Tool(string text) {
-    ToolStripMenuItem ime = null;
-    foreach (ToolStripItem i in Program.tray.ContextMenuStrip.Items) if (i.Text == "小狼毫输入法") ime = (ToolStripMenuItem)i;
+    ToolStripMenuItem ime = (ToolStripMenuItem)App.Item(Program.tray.ContextMenuStrip.Items, "小狼毫输入法");
     ime.ShowDropDown();
-    foreach (ToolStripItem i in ime.DropDownItems) if (i.Text == text) return i;
-    return null;
+    return App.Item(ime.DropDownItems, text);
   }
   static void Open() {
     App.On(delegate { Program.tray.ContextMenuStrip.Show(new System.Drawing.Point(100, 100)); });
@@ -41,7 +39,7 @@ public class WeaselTests : IDisposable {
     App.On(delegate { Tool(text).PerformClick(); });
     Assert.True(App.Until(delegate { return !Program.menuOpen; }));
   }
-  static string Log() { string p = Path.Combine(tools, "weasel.log"); return File.Exists(p) ? File.ReadAllText(p) : ""; }
+  static string Log() { return App.Read(Path.Combine(tools, "weasel.log")); }
   static Process Server() {
     Process[] all = Process.GetProcessesByName("WeaselServer");
     return all.Length == 1 ? all[0] : null;
