@@ -147,7 +147,7 @@ internal static class Program {
   /// size.
   /// </summary>
   public static void SetScale(float v) {
-    if (v < 0.75f) v = 0.75f; if (v > 3.0f) v = 3.0f;
+    if (v < ScaleMin) v = ScaleMin; if (v > ScaleMax) v = ScaleMax;
     overlay.scale = v;
     cfg["scale"] = v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
     SaveCfg();
@@ -157,7 +157,7 @@ internal static class Program {
   public static void SetScaleLive(float v) {
     // Same clamp as SetScale. The value is stored in cfg but written to disk only when the menu
     // closes.
-    if (v < 0.75f) v = 0.75f; if (v > 3.0f) v = 3.0f;
+    if (v < ScaleMin) v = ScaleMin; if (v > ScaleMax) v = ScaleMax;
     // For example, 1.25 shows as "125%".
     try { if (scalePct != null) scalePct.Text = ((int)Math.Round(v * 100)) + "%"; } catch {}
     overlay.scale = v;
@@ -694,8 +694,8 @@ internal static class Program {
     float fs;
     // Accept a saved value in a sane range, then clamp it to 75%–300%
     if (cs != "" && float.TryParse(cs, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fs) && fs > 0.3f && fs < 4f) autoS = fs;
-    if (autoS < 0.75f) autoS = 0.75f;
-    if (autoS > 3.0f) autoS = 3.0f;
+    if (autoS < ScaleMin) autoS = ScaleMin;
+    if (autoS > ScaleMax) autoS = ScaleMax;
 
     overlay = new Overlay();
     overlay.skin = cur;
