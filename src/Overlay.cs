@@ -48,7 +48,7 @@ internal class Overlay : Form {
   /// <summary>
   /// Called on every track tick while no bar is found, so it does nothing when already hidden.
   /// </summary>
-  public void Hide2() { if (Visible) Hide(); }
+  public void HideIfShown() { if (Visible) Hide(); }
   /// <summary>
   /// Steps to the next frame of state and draws it; true when it wrapped to the first frame, so
   /// the caller knows one pass has finished. A state the skin lacks counts as a finished pass.

@@ -151,7 +151,7 @@ internal static class Program {
     overlay.scale = v;
     cfg["scale"] = v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
     SaveCfg();
-    overlay.Hide2(); hasRect = false;
+    overlay.HideIfShown(); hasRect = false;
   }
   // Live update: No flicker while dragging
   public static void SetScaleLive(float v) {
@@ -201,7 +201,7 @@ internal static class Program {
   /// <summary>
   /// Does nothing unless a preview is showing.
   /// </summary>
-  public static void EndPreview() { if (!previewOnly) return; previewOnly = false; overlay.Hide2(); hasRect = false; }
+  public static void EndPreview() { if (!previewOnly) return; previewOnly = false; overlay.HideIfShown(); hasRect = false; }
 
   /// <summary>
   /// Calls NotifyIcon's non-public ShowContextMenu instance method through reflection. If the
@@ -277,7 +277,7 @@ internal static class Program {
     if (h == IntPtr.Zero) {
       if (lastCandTick < 0) lastCandTick = now;
       if (wasVisible) { wasVisible = false; DbLog("hide"); }
-      overlay.Hide2();
+      overlay.HideIfShown();
       return;
     }
     if (!wasVisible) {                                // 刚出现：先 idle，偶尔才放本子
@@ -519,7 +519,7 @@ internal static class Program {
     };
     // Resumes tracking, saves slider changes held in cfg, hides the overlay, and schedules a menu
     // rebuild through the overlay's message loop.
-    cm.Closed += delegate(object s, ToolStripDropDownClosedEventArgs e) { menuOpen = false; previewOnly = false; SaveCfg(); if (overlay != null) { overlay.Hide2(); hasRect = false; } BeginInvokeSafe(delegate { RebuildMenu(); }); };
+    cm.Closed += delegate(object s, ToolStripDropDownClosedEventArgs e) { menuOpen = false; previewOnly = false; SaveCfg(); if (overlay != null) { overlay.HideIfShown(); hasRect = false; } BeginInvokeSafe(delegate { RebuildMenu(); }); };
     tray.ContextMenuStrip = cm;
     // Replaces the tooltip set in BuildTray with one naming the current skin.
     tray.Text = !object.ReferenceEquals(cur, deepy) ? "小狼毫 · Clawd" : "小狼毫 · Deepy";
@@ -596,7 +596,7 @@ internal static class Program {
     BuildRotate(s);
     PickIdle();
     if (rebuildMenu) RebuildMenu();
-    overlay.Hide2(); hasRect = false;
+    overlay.HideIfShown(); hasRect = false;
   }
 
   // ---------------- Weasel launchers ----------------
