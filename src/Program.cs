@@ -222,15 +222,15 @@ internal static class Program {
     ContextMenuStrip m = tray.ContextMenuStrip;
     if (m == null) return;
     Size sz = m.GetPreferredSize(Size.Empty);        // Obtain the entire menu size such as slider
-    Point cur = Cursor.Position;                     // tray cursor
-    int x = cur.X - sz.Width;                        // 右端贴 cursor Right
-    int y = cur.Y - sz.Height;                       // 底端贴 cursor bottom
+    Point cursor = Cursor.Position;                  // tray cursor
+    int x = cursor.X - sz.Width;                     // 右端贴 cursor Right
+    int y = cursor.Y - sz.Height;                    // 底端贴 cursor bottom
     // The screen is chosen from the centre the menu would have, and its full Bounds are used, not
     // its WorkingArea.
     Rectangle wa = System.Windows.Forms.Screen.FromPoint(new Point(x + sz.Width / 2, y + sz.Height / 2)).Bounds;
     // out-of-bound check（you may rarely need to go to the screen edge）
-    if (y < wa.Top) { y = cur.Y; }                  // Too high on flip
-    else if (x < wa.Left) { x = cur.X; }            // Too far to the left → cursor on the left, left corner aligned
+    if (y < wa.Top) { y = cursor.Y; }               // Too high on flip
+    else if (x < wa.Left) { x = cursor.X; }         // Too far to the left → cursor on the left, left corner aligned
     // Example: cursor at (100, 50) with a 250x400 menu gives x = -150 and y = -350. y is too high,
     // so y = 50. The else branch is skipped, so x is clamped here to the left edge.
     if (x < wa.Left) x = wa.Left;
