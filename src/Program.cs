@@ -188,7 +188,7 @@ internal static class Program {
     if (y + h > wa.Bottom) y = wa.Bottom - h; if (y < wa.Top + 2) y = wa.Top + 2;
     overlay.Place(x, y);
   }
-  // Pixel = DPI
+  // 96-DPI pixels to screen pixels
   static int DpiPx(int px) {
     // Scales a size given at 96 DPI by the desktop DPI. At 144 DPI, f = 1.5 and 300 becomes 450. A
     // factor outside 0.5–5 counts as 1, and the result is never below 1.
@@ -221,16 +221,16 @@ internal static class Program {
   static void FallbackShowMenu() {
     ContextMenuStrip m = tray.ContextMenuStrip;
     if (m == null) return;
-    Size sz = m.GetPreferredSize(Size.Empty);        // Obtain the entire menu size such as slider
+    Size sz = m.GetPreferredSize(Size.Empty);        // Whole menu, slider row included
     Point cursor = Cursor.Position;                  // tray cursor
-    int x = cursor.X - sz.Width;                     // 右端贴 cursor Right
-    int y = cursor.Y - sz.Height;                    // 底端贴 cursor bottom
+    int x = cursor.X - sz.Width;                     // Right edge at the cursor
+    int y = cursor.Y - sz.Height;                    // Bottom edge at the cursor
     // The screen is chosen from the centre the menu would have, and its full Bounds are used, not
     // its WorkingArea.
     Rectangle wa = System.Windows.Forms.Screen.FromPoint(new Point(x + sz.Width / 2, y + sz.Height / 2)).Bounds;
-    // out-of-bound check（you may rarely need to go to the screen edge）
-    if (y < wa.Top) { y = cursor.Y; }               // Too high on flip
-    else if (x < wa.Left) { x = cursor.X; }         // Too far to the left → cursor on the left, left corner aligned
+    // Off screen (rare, near a screen edge):
+    if (y < wa.Top) { y = cursor.Y; }               // Too high: drop below the cursor
+    else if (x < wa.Left) { x = cursor.X; }         // Too far left: left edge at the cursor
     // Example: cursor at (100, 50) with a 250x400 menu gives x = -150 and y = -350. y is too high,
     // so y = 50. The else branch is skipped, so x is clamped here to the left edge.
     if (x < wa.Left) x = wa.Left;
@@ -353,7 +353,7 @@ internal static class Program {
     } else if (overlay.BobOffset != 0) { overlay.BobOffset = 0; bobStep = 0; }
     if (!wrapped) return;                            // 一轮没放完不打断，不做下一幕
     int now = Environment.TickCount;
-    if (playingRotate) {                             // Finished Run → 回 idle，休息一会
+    if (playingRotate) {                             // 放完 → 回 idle，休息一会
       playingRotate = false; lastRotateTick = now; overlay.state = "idle"; PickIdle();
       return;
     }
@@ -424,7 +424,7 @@ internal static class Program {
     // Hides and disposes the tray icon when the application exits.
     Application.ApplicationExit += delegate(object s, EventArgs e) { try { tray.Visible = false; tray.Dispose(); } catch {} };
   }
-  // icons/<file> > fallback exe
+  // icons/<file>, else the exe's icon, else the default one
   static Icon LoadIcon(string file, string fallbackExe) {
     try {
       string ip = Path.Combine(Path.Combine(baseDir, "icons"), file);
@@ -448,7 +448,7 @@ internal static class Program {
     ToolStripMenuItem miDeepy = new ToolStripMenuItem("Deepy 蓝鲸");
     miDeepy.Checked = object.ReferenceEquals(cur, deepy);
     cm.Items.Add(miDeepy);
-    // Mascot click：Don't close，so you can keep adjusting the size
+    // Mascot clicks keep the menu open, so the size can still be adjusted
     miClawd.Click += delegate(object s, EventArgs e) {
       // Passes false so the menu shown on screen is not swapped out; the checks are updated in
       // place instead.
@@ -533,7 +533,7 @@ internal static class Program {
     try { if (overlay != null && overlay.IsHandleCreated) overlay.BeginInvoke(mi); else mi(); } catch {}
   }
 
-  // Scale percentage slider：75%→300%，dragging takes effect in real time
+  // Scale slider, 75%–300%; dragging takes effect at once
   static void BuildSliderRow(ContextMenuStrip menu) {
     // Sizes are given at 96 DPI and scaled by DpiPx. The panel is hosted in the menu through a
     // ToolStripControlHost.
@@ -570,7 +570,7 @@ internal static class Program {
       // 300.
       int v = scaleBar.Value + (e.Delta > 0 ? 5 : -5);
       if (v < 75) v = 75; if (v > 300) v = 300;
-      scaleBar.Value = v;     // ValueChanged Including percentage updates
+      scaleBar.Value = v;     // ValueChanged also updates the percentage
     };
   }
   // Rebuild the tray menu from outside, ignoring failures
