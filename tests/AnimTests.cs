@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RimeMascot.Tests {
 /// <summary>
-/// J3 animation, and the skin and rotation rules it rests on.
+/// Animation, and the skin and rotation rules it rests on.
 /// </summary>
 public class AnimTests {
   /// <summary>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RimeMascot.Tests {
 /// <summary>
-/// J4 switching, J5 resizing, J6 opening and J9 exit through the tray menu that RebuildMenu builds,
+/// Switching, resizing, opening and exit through the tray menu that RebuildMenu builds,
 /// and the rule that keeps it open.
 /// </summary>
 public class MenuTests {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace RimeMascot.Tests {
 /// <summary>
-/// J11 settings and log.
+/// Settings and log.
 /// </summary>
 public class SettingsTests {
   [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace RimeMascot.Tests {
 /// <summary>
-/// J1 start and J10 start modes.
+/// Start and the start modes.
 /// </summary>
 public class StartTests {
   [Fact]

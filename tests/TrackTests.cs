@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RimeMascot.Tests {
 /// <summary>
-/// J2 following the candidate bar, and the rules it rests on.
+/// Following the candidate bar, and the rules it rests on.
 /// </summary>
 public class TrackTests {
   static IntPtr Find() { IntPtr h = IntPtr.Zero; App.On(delegate { h = (IntPtr)App.Call("FindCandidate"); }); return h; }

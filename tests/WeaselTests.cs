@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RimeMascot.Tests {
 /// <summary>
-/// J7 Weasel's tools and J8 restarting its server from the tray menu, with the stand-ins in
+/// Weasel's tools and restarting its server from the tray menu, with the stand-ins in
 /// weasel/, and the error paths that end in a message box.
 /// </summary>
 public class WeaselTests : IDisposable {
