@@ -33,11 +33,11 @@ public class AnimTests {
   }
   [Fact]
   public void SkinCutsStripsIntoCellsAndAnchorsOnTheIdleArt() {
-    Skin s = new Skin("Clawd", Path.Combine(App.Dir, "clawd"), 112, 80);
+    Skin s = new Skin("Clawd", Path.Combine(App.Dir, "clawd"), Program.CELL, 80);
     Assert.Equal(6, s.State("jump").Count);
     Assert.Equal(4, s.State("idle").Count);
     Assert.Equal(92, s.AnchorRX); Assert.Equal(100, s.AnchorBY);
-    Skin none = new Skin("Deepy", Path.Combine(App.Dir, "nowhere"), 112, 50);
+    Skin none = new Skin("Deepy", Path.Combine(App.Dir, "nowhere"), Program.CELL, 50);
     Assert.False(none.Has("idle"));
     Assert.Empty(none.State("idle"));
   }
@@ -64,7 +64,7 @@ public class AnimTests {
     App.Start("", "demo");
     try {
       App.On(delegate {
-        Program.clawd = Program.cur = new Skin("Clawd", SkinDir("idle.png", "idle-look.png"), 112, 80);
+        Program.clawd = Program.cur = new Skin("Clawd", SkinDir("idle.png", "idle-look.png"), Program.CELL, 80);
         HashSet<string> seen = new HashSet<string>();
         for (int i = 0; i < 40; i++) { App.Call("PickIdle"); seen.Add(Program.overlay.state); }
         Assert.Equal(new HashSet<string>(new string[] { "idle", "idle-look" }), seen);
@@ -79,7 +79,7 @@ public class AnimTests {
     App.Start("", "demo");
     try {
       App.On(delegate {
-        Skin s = new Skin("Clawd", SkinDir("idle.png", "idle-wave.png", "typing.png", "jump.png", "bad.txt.png"), 112, 80);
+        Skin s = new Skin("Clawd", SkinDir("idle.png", "idle-wave.png", "typing.png", "jump.png", "bad.txt.png"), Program.CELL, 80);
         Program.clawd = Program.cur = Program.overlay.skin = s;
         App.Call("BuildRotate", s);
         Assert.Equal(new string[] { "bad.txt", "jump", "typing" }, Program.rotate.ToArray());
